@@ -222,7 +222,7 @@ namespace TimeReader
             {
                 Version latest = await System.Threading.Tasks.Task.Run(() =>
                 {
-                    var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://peldevik.com/software/timereader-update.json?t=" + DateTime.UtcNow.Ticks);
+                    var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create((Environment.GetEnvironmentVariable("TIMEREADER_SERVER") ?? "https://peldevik.com/") + "software/timereader-update.json?t=" + DateTime.UtcNow.Ticks);
                     request.Timeout = 8000; request.ReadWriteTimeout = 8000; request.AllowAutoRedirect = false;
                     using (var response = request.GetResponse())
                     using (var reader = new StreamReader(response.GetResponseStream()))
