@@ -25,7 +25,16 @@ public static int Run(string report){string temp=Path.Combine(Path.GetTempPath()
   test.Disconnect();test.Export(Path.Combine(temp,"after-disconnect.csv"));
  }
  using(var tcpTest=new Capture(p,null)){tcpTest.Connect("",true,2008,2008);tcpTest.Start(temp);tcpTest.DemoPassing();string first=tcpTest.FilePath;tcpTest.Stop();tcpTest.Start(temp);Assert(tcpTest.Count==0&&tcpTest.FilePath!=first&&File.Exists(first),"New session preserves old capture");tcpTest.DemoPassing();Assert(tcpTest.Snapshot(0)[0].Index==1,"Session index restarts at one");}
- File.WriteAllText(report,"PASS — parser, checksum, limits, fragmentation, CSV escaping, real local UDP Start / Stop / ACK / NACK, persistence before ACK, duplicate suppression, late passing, export after disconnect.\r\nTest artifacts: "+temp,new UTF8Encoding(true));return 0;
+ string trialFolder=Path.Combine(temp,"trial"),fingerprint=new string('b',64);
+ using(var timer=new UdpClient(new IPEndPoint(IPAddress.Loopback,0)))using(var gated=new Capture(p,new LicenseManager(trialFolder,fingerprint))){
+  timer.Client.ReceiveTimeout=2500;int receptionPort;using(var probe=new UdpClient(new IPEndPoint(IPAddress.Loopback,0)))receptionPort=((IPEndPoint)probe.Client.LocalEndPoint).Port;gated.Connect("127.0.0.1",false,receptionPort,((IPEndPoint)timer.Client.LocalEndPoint).Port);gated.Start(temp);IPEndPoint sender=null;timer.Receive(ref sender);
+  for(int i=1;i<=21;i++){byte[] passing=Encoding.ASCII.GetBytes(Capture.BuildFrame("STA "+(6140+i).ToString("000000")+" 00:01'00\"000 38 07 0 "));timer.Send(passing,passing.Length,sender);if(i<21)Assert(BitConverter.ToString(timer.Receive(ref sender))=="1B-11","Trial passing "+i+" ACKed");
+   if(i==20){Assert(BitConverter.ToString(timer.Receive(ref sender))=="1B-13-5C"&&gated.LicenseRequired,"STOP and licence required right after the 20th trial passing");timer.Client.ReceiveTimeout=700;}}
+  bool silent=false;try{timer.Receive(ref sender);}catch(SocketException){silent=true;}Assert(silent&&gated.Count==20,"21st passing neither ACKed nor saved");
+  bool refused=false;try{gated.Start(temp);}catch(InvalidOperationException){refused=true;}Assert(refused,"Start refused once the trial is used");
+ }
+ Assert(new LicenseManager(trialFolder,fingerprint).Remaining==0,"Used trial kept on disk");string damagedFolder=Path.Combine(temp,"damaged");Directory.CreateDirectory(damagedFolder);File.WriteAllText(Path.Combine(damagedFolder,"trial.dat"),"?");var damaged=new LicenseManager(damagedFolder,fingerprint);Assert(damaged.Remaining==0&&damaged.Problem!="","Unreadable trial state closes the trial");
+ File.WriteAllText(report,"PASS — parser, checksum, limits, fragmentation, CSV escaping, real local UDP Start / Stop / ACK / NACK, persistence before ACK, duplicate suppression, late passing, export after disconnect, 20-passing trial gate.\r\nTest artifacts: "+temp,new UTF8Encoding(true));return 0;
 }catch(Exception e){File.WriteAllText(report,"FAIL: "+e.ToString());return 1;}}}
 
 public sealed class TrialState{public int Used{get;set;}public string Device{get;set;}}
