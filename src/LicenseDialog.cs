@@ -110,7 +110,8 @@ namespace TimeReader
             status.Text = "Connexion sécurisée à PELDEVIK…";
             try
             {
-                pairing = await manager.Request("pair", new { device = manager.Device, label = Environment.MachineName });                if (IsDisposed) return;
+                pairing = await manager.Request("pair", new { device = manager.Device, label = Environment.MachineName });
+                if (IsDisposed) return;
                 expires = DateTime.UtcNow.AddSeconds(Convert.ToInt32(pairing["expires_in"]));
                 string url = Convert.ToString(pairing["url"]);
                 Uri destination;

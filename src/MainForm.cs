@@ -230,7 +230,7 @@ namespace TimeReader
                         string payload = reader.ReadToEnd();
                         if (payload.Length > 16384) throw new InvalidDataException();
                         var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                        var data = (System.Collections.Generic.Dictionary<string, object>)serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(payload);
+                        var data = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(payload);
                         return Version.Parse((string)data["version"]);
                     }
                 });
