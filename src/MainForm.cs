@@ -84,10 +84,10 @@ namespace TimeReader
             };
             address.Width = 185; address.BackColor = Surface; address.ForeColor = TextColor; address.BorderStyle = BorderStyle.FixedSingle;
             port.Minimum = 1; port.Maximum = 65535; port.Value = 2008; port.Width = 105; port.BackColor = Surface; port.ForeColor = TextColor; port.BorderStyle = BorderStyle.FixedSingle;
-            string config = Path.Combine(dataRoot, "address.txt");
+            string addressConfig = Path.Combine(dataRoot, "address.txt");
             string portConfig = Path.Combine(dataRoot, "port.txt");
             string protocolConfig = Path.Combine(dataRoot, "protocol.txt");
-            if (File.Exists(config)) address.Text = File.ReadAllText(config).Trim();
+            if (File.Exists(addressConfig)) address.Text = File.ReadAllText(addressConfig).Trim();
             if (File.Exists(portConfig)) { int savedPort; if (int.TryParse(File.ReadAllText(portConfig), out savedPort) && savedPort >= 1 && savedPort <= 65535) port.Value = savedPort; }
             if (File.Exists(protocolConfig)) { string saved = File.ReadAllText(protocolConfig).Trim(); if (protocols.Items.Contains(saved)) protocols.SelectedItem = saved; }
             var protocolField = Field("PROTOCOLE", protocols, 190);
@@ -159,7 +159,7 @@ namespace TimeReader
                     if (!demo.Checked)
                     {
                         Directory.CreateDirectory(dataRoot);
-                        File.WriteAllText(config, address.Text.Trim());
+                        File.WriteAllText(addressConfig, address.Text.Trim());
                         File.WriteAllText(portConfig, port.Value.ToString(CultureInfo.InvariantCulture));
                         File.WriteAllText(protocolConfig, (string)protocols.SelectedItem);
                     }

@@ -24,7 +24,7 @@ public static int Run(string report){string temp=Path.Combine(Path.GetTempPath()
   string csv=Path.Combine(temp,"export.csv");test.Export(csv);var lines=File.ReadAllLines(csv);Assert(lines.Length==4&&lines[0].StartsWith("\"heure pc start\";")&&lines[1]==Capture.Csv(Capture.Headers),"CSV layout and row count");
   test.Disconnect();test.Export(Path.Combine(temp,"after-disconnect.csv"));
  }
- using(var tcpTest=new Capture(p,null)){tcpTest.Connect("",true,2008,2008);tcpTest.Start(temp);tcpTest.DemoPassing();string first=tcpTest.FilePath;tcpTest.Stop();tcpTest.Start(temp);Assert(tcpTest.Count==0&&tcpTest.FilePath!=first&&File.Exists(first),"New session preserves old capture");tcpTest.DemoPassing();Assert(tcpTest.Snapshot(0)[0].Index==1,"Session index restarts at one");}
+ using(var demoCapture=new Capture(p,null)){demoCapture.Connect("",true,2008,2008);demoCapture.Start(temp);demoCapture.DemoPassing();string first=demoCapture.FilePath;demoCapture.Stop();demoCapture.Start(temp);Assert(demoCapture.Count==0&&demoCapture.FilePath!=first&&File.Exists(first),"New session preserves old capture");demoCapture.DemoPassing();Assert(demoCapture.Snapshot(0)[0].Index==1,"Session index restarts at one");}
  string trialFolder=Path.Combine(temp,"trial"),fingerprint=new string('b',64);
  using(var timer=new UdpClient(new IPEndPoint(IPAddress.Loopback,0)))using(var gated=new Capture(p,new LicenseManager(trialFolder,fingerprint))){
   timer.Client.ReceiveTimeout=2500;int receptionPort;using(var probe=new UdpClient(new IPEndPoint(IPAddress.Loopback,0)))receptionPort=((IPEndPoint)probe.Client.LocalEndPoint).Port;gated.Connect("127.0.0.1",false,receptionPort,((IPEndPoint)timer.Client.LocalEndPoint).Port);gated.Start(temp);IPEndPoint sender=null;timer.Receive(ref sender);
