@@ -22,10 +22,10 @@ namespace TimeReader
         {
             e.Graphics.Clear(BackColor);
             Rectangle box = new Rectangle(0, (Height - 14) / 2, 14, 14);
-            using (Pen p = new Pen(Color.FromArgb(159, 171, 188)))
+            using (Pen p = new Pen(MainForm.Muted))
                 e.Graphics.DrawRectangle(p, box);
             if (Checked)
-                TextRenderer.DrawText(e.Graphics, "✓", Font, box, Color.FromArgb(214, 183, 107), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(e.Graphics, "✓", Font, box, MainForm.Gold, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(22, 0, Width - 22, Height), ForeColor, TextFormatFlags.VerticalCenter);
             if (Focused && ShowFocusCues) ControlPaint.DrawFocusRectangle(e.Graphics, ClientRectangle);   // checkbox focus = its own rectangle
         }

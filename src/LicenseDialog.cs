@@ -50,8 +50,8 @@ namespace TimeReader
             MinimumSize = Size;
             MaximumSize = Size;
             StartPosition = FormStartPosition.CenterParent;
-            BackColor = Color.FromArgb(17, 20, 26);
-            ForeColor = Color.FromArgb(232, 237, 244);
+            BackColor = MainForm.Bg;
+            ForeColor = MainForm.TextColor;
             Font = new Font("Segoe UI", 10);
             MaximizeBox = false;
             MinimizeBox = false;
@@ -67,7 +67,7 @@ namespace TimeReader
             {
                 Text = Environment.MachineName + "  •  " + manager.Device.Substring(0, 16),
                 ReadOnly = true,
-                BackColor = Color.FromArgb(25, 30, 38),
+                BackColor = MainForm.Surface,
                 ForeColor = ForeColor,
                 BorderStyle = BorderStyle.FixedSingle,
                 Location = new Point(30, 188),
@@ -83,12 +83,12 @@ namespace TimeReader
                 Text = "Ouvrir mon espace client",
                 AutoSize = true,
                 Location = new Point(30, 302),
-                LinkColor = Color.FromArgb(214, 183, 107)
+                LinkColor = MainForm.Gold
             };
             espace.LinkClicked += (s, e) => Process.Start("https://peldevik.com/timereader/");
             Controls.Add(espace);
             status.SetBounds(30, 342, 550, 100);
-            status.ForeColor = Color.FromArgb(214, 183, 107);
+            status.ForeColor = MainForm.Gold;
             status.Text = manager.Problem;
             Controls.Add(status);
             Button close = new Button { Text = "Fermer", DialogResult = DialogResult.Cancel, Location = new Point(490, 445), Size = new Size(95, 30), BackColor = Color.FromArgb(39, 46, 58), ForeColor = ForeColor, FlatStyle = FlatStyle.Flat };

@@ -8,7 +8,7 @@ namespace TimeReader
 {
     public sealed class MainForm : Form
     {
-        static readonly Color Bg = Color.FromArgb(17, 20, 26), Surface = Color.FromArgb(25, 30, 38),
+        internal static readonly Color Bg = Color.FromArgb(17, 20, 26), Surface = Color.FromArgb(25, 30, 38),
             TextColor = Color.FromArgb(232, 237, 244), Muted = Color.FromArgb(159, 171, 188),
             Gold = Color.FromArgb(214, 183, 107);
         readonly LinkLabel updateLink = new LinkLabel();
